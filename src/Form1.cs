@@ -217,6 +217,12 @@ namespace launcher_updater
                 }
                 return;
             }
+            if (_completedFileCount < _totalFilesToDownload)
+            {
+                UpdateStatus($"Загружено файлов: {_completedFileCount} из {_totalFilesToDownload}. launcher.xml не обновлен, загрузка повторится при следующем запуске.");
+                TryStartLauncherAndExit(false);
+                return;
+            }
             UpdateStatus("Все файлы успешно загружены!");
             if (progressBar1 != null) progressBar1.Value = progressBar1.Maximum;
             try

@@ -26,10 +26,11 @@ namespace launcher_updater.Tests
         }
 
         [Fact]
-        public void PathOutsideFolderRefused_MissingFileReported_OtherFilesStillArrive()
+        public void PathOutsideFolderRefused_MissingFileReported_OtherFilesStillArrive_OldLauncherXmlKept()
         {
             using (var run = new UpdaterRun())
             {
+                UpdaterRun.Write(run.ProgramFolder, "launcher.xml", UpdaterRun.LauncherXml("0.9.0.0"));
                 UpdaterRun.Write(run.ServedFolder, "launcher.xml", UpdaterRun.LauncherXml("1.0.0.0", "../outside.txt", "missing.txt", "good.txt"));
                 UpdaterRun.Write(run.ServedFolder, "../outside.txt", "outside");
                 UpdaterRun.Write(run.ServedFolder, "good.txt", "good");
@@ -41,7 +42,8 @@ namespace launcher_updater.Tests
                 Assert.Contains("Ошибка загрузки missing.txt", run.Output);
                 Assert.Equal(new[] { "Ошибка загрузки", "Ошибка загрузки" }, run.Dialogs);
                 Assert.Equal("good", run.Installed("good.txt"));
-                Assert.Equal("1.0.0.0", run.InstalledVersion);
+                Assert.DoesNotContain("Все файлы успешно загружены!", run.Output);
+                Assert.Equal("0.9.0.0", run.InstalledVersion);
                 Assert.True(run.LauncherStarted);
             }
         }
