@@ -62,7 +62,7 @@ namespace launcher_updater
                     {
                         string serverXmlContent = await _webClient.DownloadStringTaskAsync(new Uri(ServerLauncherXmlUrl));
                         serverXmlDoc = XDocument.Parse(serverXmlContent);
-                        if (System.Version.TryParse(serverXmlDoc.Root?.Element("version")?.Value, out Version parsedServerVersion))
+                        if (Version.TryParse(serverXmlDoc.Root?.Element("version")?.Value, out Version parsedServerVersion))
                         {
                             serverVersion = parsedServerVersion;
                             UpdateStatus($"Версия на сервере: {serverVersion}");
@@ -159,7 +159,7 @@ namespace launcher_updater
                 try
                 {
                     XDocument localXmlDoc = XDocument.Load(LocalLauncherXmlPath);
-                    if (System.Version.TryParse(localXmlDoc.Root?.Element("version")?.Value, out Version parsedLocalVersion))
+                    if (Version.TryParse(localXmlDoc.Root?.Element("version")?.Value, out Version parsedLocalVersion))
                     {
                         return parsedLocalVersion;
                     }
